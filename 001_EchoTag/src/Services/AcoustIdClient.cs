@@ -11,7 +11,7 @@ public sealed class AcoustIdClient
     /// <summary>
     /// The minimum gap between the end of one proxy request and the start of the next.
     /// </summary>
-    private static readonly TimeSpan MinimumRequestSpacing = TimeSpan.FromMilliseconds(350);
+    internal static readonly TimeSpan MinimumRequestSpacing = TimeSpan.FromMilliseconds(350);
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = false };
     /// <summary>
     /// A request that runs past 45 seconds is cancelled by HttpClient and surfaces as an exception

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using EchoTag.Models;
 
 namespace EchoTag.Services;
 

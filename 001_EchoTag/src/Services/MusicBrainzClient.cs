@@ -11,15 +11,15 @@ public sealed class MusicBrainzClient
     /// Minimum gap between the end of one request and the start of the next, just over one second,
     /// shared by every caller of this instance.
     /// </summary>
-    private static readonly TimeSpan MinimumRequestSpacing = TimeSpan.FromMilliseconds(1_100);
+    internal static readonly TimeSpan MinimumRequestSpacing = TimeSpan.FromMilliseconds(1_100);
 
     /// <summary>
     /// Requests use relative paths, and the trailing slash on the base address keeps "ws/2/" in the
-    /// resolved URL.
+    /// resolved URL. ECHOTAG_MUSICBRAINZ_URL points it at another server of the same shape.
     /// </summary>
     private readonly HttpClient _httpClient = new()
     {
-        BaseAddress = new Uri("https://musicbrainz.org/ws/2/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("ECHOTAG_MUSICBRAINZ_URL") ?? "https://musicbrainz.org/ws/2/"),
         Timeout = TimeSpan.FromSeconds(45),
     };
 

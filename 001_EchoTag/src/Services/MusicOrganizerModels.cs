@@ -9,7 +9,8 @@ public sealed record OrganizationPlan(
     int LowConfidenceFiles,
     int NoMatchFiles,
     int PrivateFiles,
-    IReadOnlyList<string> LookupWarnings)
+    IReadOnlyList<string> LookupWarnings,
+    int CopiedFiles)
 {
     /// <summary>
     /// Rebuilt on every access, so cache the result when using it more than once.
@@ -57,12 +58,34 @@ public sealed class OrganizationPlanItem
     public ArtworkImage? Artwork { get; set; }
     public bool RemoveArtwork { get; set; }
     /// <summary>
-    /// Only a present lookup whose outcome is not Identified needs review; a null Lookup never
+    /// Where the copy was written; null while the file has not been exported.
+    /// </summary>
+    public string? ExportedPath { get; set; }
+    /// <summary>
+    /// Only a present lookup whose outcome is not Matched needs review; a null Lookup never
     /// requires review, so items that skipped online lookup are not shown.
     /// </summary>
-    public bool RequiresReview => Lookup is { Outcome: not MetadataLookupOutcome.Identified };
+    public bool RequiresReview => Lookup is { Outcome: not IdentificationOutcome.Matched };
     public bool WasManuallyReviewed =>
         Metadata.Source.StartsWith("Manual review", StringComparison.OrdinalIgnoreCase);
+}
+
+/// <summary>
+/// CopiedFiles counts every file copied in the run, the confident exports included.
+/// </summary>
+public sealed record OrganizationRunResult(int CopiedFiles, int ReviewedFiles, int NotCopiedFiles, string ReportPath)
+{
+    public string BuildSummary()
+    {
+        var builder = new System.Text.StringBuilder();
+        builder.AppendLine($"Copied {CopiedFiles:N0} file(s) to the output folder.");
+        if (ReviewedFiles > 0)
+            builder.AppendLine($"{ReviewedFiles:N0} of them were manually reviewed.");
+        if (NotCopiedFiles > 0)
+            builder.AppendLine($"{NotCopiedFiles:N0} unresolved file(s) were not copied.");
+        builder.AppendLine($"Run report: {ReportPath}");
+        return builder.ToString().TrimEnd();
+    }
 }
 
 public sealed record IdentificationAvailability(

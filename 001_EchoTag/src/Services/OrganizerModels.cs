@@ -21,6 +21,40 @@ public sealed record TrackMetadata(
     string MusicBrainzReleaseArtistId,
     string Source);
 
+/// <summary>
+/// The proxy URL and fpcalc path may be null; the scan then describes which lookups remain.
+/// </summary>
+public sealed record OrganizerOptions(
+    string SourceFolder,
+    string OutputFolder,
+    string? AcoustIdProxyUrl,
+    string? FpcalcPath,
+    double MinimumConfidence,
+    bool OnlineLookupsEnabled,
+    bool ReportsUseFullPaths);
+
+/// <summary>
+/// Metadata holds the file's own tags, with file-name and "Unknown" fallbacks where a tag is
+/// missing or unreadable.
+/// </summary>
+public sealed record AudioFileItem(
+    string Path,
+    string RelativePath,
+    long SizeBytes,
+    TimeSpan? Duration,
+    TrackMetadata Metadata);
+
+public sealed record IgnoredFileGroup(string Extension, int Count);
+
+public sealed record PrivacyCandidate(
+    string Path,
+    string FileName,
+    string Extension,
+    TimeSpan? Duration,
+    IReadOnlyList<string> Reasons);
+
+public sealed record ArtworkImage(byte[] Data, string MimeType);
+
 public sealed record LibraryScan(
     OrganizerOptions Options,
     string SourceFolder,
