@@ -74,6 +74,29 @@ internal static class TestAudio
         return path;
     }
 
+    /// <summary>
+    /// A file of this checkout, built or not, found from the test's own folder upwards.
+    /// </summary>
+    public static string RepoPath(params string[] parts)
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(folder.FullName, "EchoTag.slnx")))
+        {
+            folder = folder.Parent!;
+        }
+
+        return Path.Combine([folder.FullName, .. parts]);
+    }
+
+    /// <summary>
+    /// The build configuration of the tests, which the projects that they start share.
+    /// </summary>
+#if DEBUG
+    public const string Configuration = "Debug";
+#else
+    public const string Configuration = "Release";
+#endif
+
     public static OrganizerOptions Options(string source, string output, bool online, string? proxyUrl = null, string? fpcalcPath = null, double minimumConfidence = 0.85)
         => new(source, output, proxyUrl, fpcalcPath, minimumConfidence, online, false);
 
