@@ -290,6 +290,6 @@ internal static class Program
 
     private static string EscapePowerShellLiteral(string value)
     {
-        return value.Replace("'", "''", StringComparison.Ordinal);
+        return value.Replace("'", "''");
     }
 }
