@@ -20,15 +20,15 @@ var app = builder.Build();
 // The proxy's path is the one in EchoTag's default AcoustIdProxyUrl.
 app.MapPost("/api/echotag/acoustid/lookup", async (HttpRequest request) =>
 {
-    var body = await JsonNode.ParseAsync(request.Body) as JsonObject;
     uint[] query;
     double duration;
     try
     {
+        var body = await JsonNode.ParseAsync(request.Body) as JsonObject;
         duration = body!["duration"]!.GetValue<double>();
         query = Fingerprint.Decode(body["fingerprint"]!.GetValue<string>());
     }
-    catch (Exception ex) when (ex is NullReferenceException or InvalidOperationException or FormatException or IndexOutOfRangeException)
+    catch (Exception ex) when (ex is JsonException or NullReferenceException or InvalidOperationException or FormatException or IndexOutOfRangeException)
     {
         return Results.Json(new { status = "error", error = new { message = "A duration and a valid fingerprint are required." } }, statusCode: 400);
     }
