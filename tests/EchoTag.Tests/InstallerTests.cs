@@ -14,7 +14,8 @@ public class InstallerTests
     [Fact]
     public void InstallReplacesTheFolderAndKeepsSettingsWhileCancelWritesNothing()
     {
-        var display = $":{Random.Shared.Next(100, 1000)}";
+        // The first display number that no X server, running or killed, has locked.
+        var display = $":{Enumerable.Range(100, 900).First(number => !File.Exists($"/tmp/.X{number}-lock"))}";
         using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", [display, "-screen", "0", "1024x768x24"]) { RedirectStandardError = true })!;
         try
         {
