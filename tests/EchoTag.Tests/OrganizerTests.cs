@@ -27,8 +27,8 @@ public class OrganizerTests
         Assert.Empty(plan.ReviewItems);
         Assert.Equal([1, 2, 3], progress.Reports.Select(report => report.CompletedFiles));
         Assert.Equal(3, result.CopiedFiles);
-        var first = Path.Combine(output, "Artist A", "Album X", "01 First Song.wav");
-        Assert.Equal(("First Song", "Artist A", 1u), (TestAudio.ReadTag(first).Title, TestAudio.ReadTag(first).FirstPerformer, TestAudio.ReadTag(first).Track));
+        var first = TestAudio.ReadTag(Path.Combine(output, "Artist A", "Album X", "01 First Song.wav"));
+        Assert.Equal(("First Song", "Artist A", 1u), (first.Title, first.FirstPerformer, first.Track));
         Assert.True(File.Exists(Path.Combine(output, "Artist A", "Album X", "02 Second Song.wav")));
         Assert.True(File.Exists(Path.Combine(output, "Unknown Artist", "Unknown Album", "untitled take.wav")));
         var report = File.ReadAllLines(result.ReportPath);
