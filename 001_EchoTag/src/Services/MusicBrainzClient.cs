@@ -557,7 +557,7 @@ public sealed class MusicBrainzClient
     /// Returns the first non-blank value, trimmed. Blank values include null. If every value is
     /// blank it returns "Unknown", which IsUnknown treats as missing on the next search.
     /// </summary>
-    private static string FirstNonEmpty(params string?[] values)
+    internal static string FirstNonEmpty(params string?[] values)
     {
         foreach (var value in values)
         {
