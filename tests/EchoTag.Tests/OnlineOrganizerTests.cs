@@ -123,6 +123,10 @@ public class OnlineOrganizerTests(StandInServer server) : IClassFixture<StandInS
         TestAudio.WriteTaggedWav(Path.Combine(source, "night.wav"), 12, "Night Drive", "The Testers", "Highway", 0);
         var unknown = TestAudio.WriteTaggedWav(Path.Combine(source, "unknown.wav"), 13, "Nothing Like It", "Nobody", "Nowhere", 0);
         var kept = TestAudio.WriteWav(Path.Combine(source, "Voice Memo.wav"), 11);
+        // Not audio at all: neither TagLib nor fpcalc can read it, yet its copy must not end the run.
+        Directory.CreateDirectory(Path.Combine(source, "Rock"));
+        var broken = Path.Combine(source, "Rock", "broken.mp3");
+        File.WriteAllText(broken, "this is not an mp3 file");
         var organizer = new AudioLibraryOrganizer();
 
         var scan = organizer.Scan(TestAudio.Options(source, output, online: true, server.ProxyUrl, server.FpcalcPath));
@@ -136,17 +140,21 @@ public class OnlineOrganizerTests(StandInServer server) : IClassFixture<StandInS
         // The release titled like the file's album wins over the earlier "Best Of".
         var searched = TestAudio.ReadTag(Path.Combine(output, "The Testers", "Highway", "02 Night Drive.wav"));
         Assert.Equal(StandInServer.Highway, searched.MusicBrainzReleaseId);
-        Assert.Equal([unknown, kept], plan.ReviewItems.Select(item => item.File.Path).Order());
+        Assert.Equal([broken, unknown, kept], plan.ReviewItems.Select(item => item.File.Path).Order());
         Assert.Equal(IdentificationOutcome.NoMatch, plan.ReviewItems.Single(item => item.File.Path == kept).Lookup!.Outcome);
 
         var edited = plan.ReviewItems.Single(item => item.File.Path == unknown);
         edited.Metadata = edited.Metadata with { Title = "Found Later", Artist = "Reviewer", AlbumArtist = "Reviewer", Album = "Edits", Track = 3, Source = "Manual review" };
+        var unreadable = plan.ReviewItems.Single(item => item.File.Path == broken);
+        unreadable.Metadata = unreadable.Metadata with { Source = "Manual review" };
         var result = await organizer.FinalizeRunAsync(plan, copyMatchedFiles: true, null);
 
-        Assert.Equal((3, 1, 1), (result.CopiedFiles, result.ReviewedFiles, result.NotCopiedFiles));
+        Assert.Equal((4, 2, 1), (result.CopiedFiles, result.ReviewedFiles, result.NotCopiedFiles));
         var reviewed = TestAudio.ReadTag(Path.Combine(output, "Reviewer", "Edits", "03 Found Later.wav"));
         Assert.Equal(("Found Later", "Reviewer", "Edits"), (reviewed.Title, reviewed.FirstPerformer, reviewed.Album));
         Assert.Equal(3, Directory.GetFiles(output, "*.wav", SearchOption.AllDirectories).Length);
+        Assert.Equal("this is not an mp3 file", File.ReadAllText(Path.Combine(output, "Unknown Artist", "Unknown Album", "broken.mp3")));
+        Assert.Contains(File.ReadAllLines(result.ReportPath), line => line.StartsWith($"\"{Path.Combine("Rock", "broken.mp3")}\",\"{Path.Combine("Unknown Artist", "Unknown Album", "broken.mp3")}\","));
     }
 
     [Fact]
