@@ -268,8 +268,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Creates the output folder before the overlap check, so an output folder that cannot be
-    /// created is reported as a preparation error.
+    /// Checks the overlap before creating the output folder, so a rejected folder is never left
+    /// inside the source, and an output folder that cannot be created is a preparation error.
     /// </summary>
     private bool TryGetFolders(out string sourceFolder, out string outputFolder)
     {
@@ -290,13 +290,14 @@ public partial class MainWindow : Window
 
         try
         {
-            Directory.CreateDirectory(outputFolder);
             // Output inside the source would make later scans pick up exported copies.
             if (AudioLibraryOrganizer.IsSameOrChildPath(sourceFolder, outputFolder))
             {
                 ShowError("Choose an output folder outside the source folder. This prevents EchoTag by MelbeRel from scanning its own output.");
                 return false;
             }
+
+            Directory.CreateDirectory(outputFolder);
         }
         catch (Exception ex)
         {
