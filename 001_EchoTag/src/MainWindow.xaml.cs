@@ -80,7 +80,7 @@ public partial class MainWindow : Window
 
             var confirm = MessageBox.Show(
                 BuildConfirmationMessage(_lastScan),
-                "Confirm EchoTag by MelbeRel processing",
+                $"Confirm {AppDisplayName} processing",
                 MessageBoxButton.YesNo,
                 _lastScan.HasEnoughSpace ? MessageBoxImage.Question : MessageBoxImage.Warning);
 
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
             StatusTextBlock.Text = $"Done. Copied {copyResult.CopiedFiles:N0} file(s) to the output folder.";
             MessageBox.Show(
                 copyResult.BuildSummary(),
-                "EchoTag by MelbeRel complete",
+                $"{AppDisplayName} complete",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
         }
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
             "Online lookup is enabled.\n\n" +
             "EchoTag calculates fingerprints locally, then sends the fingerprint and track duration to the EchoTag proxy on lanlevia.com. That proxy forwards the lookup to AcoustID using EchoTag's server-side app key. MusicBrainz and Cover Art Archive requests may include metadata search text or public MusicBrainz IDs.\n\n" +
             "Audio files are not uploaded. To keep everything local, turn on Offline/private mode before starting.",
-            "EchoTag by MelbeRel privacy notice",
+            $"{AppDisplayName} privacy notice",
             MessageBoxButton.OKCancel,
             MessageBoxImage.Information);
 
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
             // Output inside the source would make later scans pick up exported copies.
             if (AudioLibraryOrganizer.IsSameOrChildPath(sourceFolder, outputFolder))
             {
-                ShowError("Choose an output folder outside the source folder. This prevents EchoTag by MelbeRel from scanning its own output.");
+                ShowError($"Choose an output folder outside the source folder. This prevents {AppDisplayName} from scanning its own output.");
                 return false;
             }
 
