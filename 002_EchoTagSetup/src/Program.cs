@@ -211,7 +211,7 @@ internal static class Program
 
         // The shortcut under the bare folder name is removed so that it does not sit next to the
         // one named after ProductName.
-        DeleteFileIfExists(Path.Combine(startMenuFolder, "EchoTag.lnk"));
+        DeleteFileIfExists(Path.Combine(startMenuFolder, $"{ProductFolderName}.lnk"));
 
         var appShortcutPath = Path.Combine(startMenuFolder, $"{ProductName}.lnk");
         var appPath = Path.Combine(installRoot, AppExecutableName);
